@@ -46,7 +46,7 @@ namespace SplashLibrary
             string splashFilename = new string(splashFilenamePtr);
             bool statusOk = false;
 
-            string splashPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + @"\" + splashFilename;
+            string splashPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), splashFilename);
             string noticeText = GetNoticeText(splashPath);
 
            
@@ -89,7 +89,7 @@ namespace SplashLibrary
 
             bool statusOk = false;
 
-            string splashPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + @"\" + splashFilename;
+            string splashPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), splashFilename);
 
 
             bool imageOk = ValidateImage(applicationName, splashPath);
@@ -138,7 +138,7 @@ namespace SplashLibrary
             string customText = new string(customTextPtr);
 
             bool statusOk = false;
-            string splashPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + @"\" + splashFilename;
+            string splashPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), splashFilename);
 
 
             // Checks run in this order: application, bundle ID, release ID, update URL. So result

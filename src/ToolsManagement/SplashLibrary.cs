@@ -4,6 +4,7 @@ namespace ToolsManagement
     using System.IO;
     using System.Reflection;
     using System.Runtime.InteropServices;
+    using global::SplashLibrary;
 
     /*! 
         @brief The splash screen library is a simple C#/.NET library we generate to display presplash and splash screens, validate the splash image files includes in tools, and provide a runtime copyright string for a tool.
@@ -70,7 +71,7 @@ namespace ToolsManagement
 
             // The splash file name is taken relative to the folder this library is loaded from,
             // not the caller's working directory.
-            string fullFilename = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\" + splashFilename;
+            string fullFilename = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), splashFilename);
             string noticeText = GetNoticeText(fullFilename);
             NoticeForm cNoticeForm = new NoticeForm(noticeText);
             cNoticeForm.ShowDialog();
@@ -123,7 +124,7 @@ namespace ToolsManagement
             // Flag if this method succeeds.
             bool bResult = false;
 
-            string fullFilename = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\" + splashFilename;
+            string fullFilename = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), splashFilename);
 
             // Validate the name matches before processing data.
             if (!ValidateImage(applicationName, fullFilename))
@@ -191,7 +192,7 @@ namespace ToolsManagement
             // Flag if this method succeeds.
             bool bResult = false;
 
-            string fullFilename = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\" + splashFilename;
+            string fullFilename = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), splashFilename);
 
             // Validate the name matches before processing data.
             if (!ValidateImage(applicationName, fullFilename))
