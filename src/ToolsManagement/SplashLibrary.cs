@@ -318,8 +318,8 @@ namespace ToolsManagement
                             {
                                 lastReleaseID = words[3]; // Get the release ID from the JSON.
 
-                                // Check if the release ID in the registry is the same as the one we are installing -- this data is only good if we are installing the tool again
-                                if (releaseID == lastReleaseID)
+                                // Keep the upgrade URL only when the server offers a release other than the one we are installing
+                                if (releaseID != lastReleaseID)
                                 {
                                     upgradeURL = words[7];
                                     myRegKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(registryPath);
