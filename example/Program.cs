@@ -6,7 +6,8 @@ namespace Example
 
     /// <summary>
     /// A caller of SplashLibrary.dll: it passes its strings as null-terminated char pointers, as
-    /// managed callers do, and shows its copyright, its notice and its splash from splash.png.
+    /// managed callers do, shows its copyright, its notice and its splash from splash.png, and records
+    /// an analytics session around those calls.
     /// </summary>
     public static class Program
     {
@@ -19,15 +20,21 @@ namespace Example
             char[] copyright = new char[512];
             int result = -1;
 
+            ToolsManagement.IInterface analytics = new ToolsManagement.Analytics();
+            analytics.initAnalytics(AppDomain.CurrentDomain.BaseDirectory);
+            analytics.setupAnalytics(true, applicationName, "1.0.0", string.Join(" ", args), Environment.UserName);
+
             fixed (char* copyrightPtr = copyright, applicationNamePtr = applicationName, splashFilenamePtr = splashFilename, customTextPtr = customText)
             {
                 if (ToolsManagement.SplashLibrary.ShowCopyright(copyrightPtr, copyright.Length, applicationNamePtr, splashFilenamePtr))
                 {
                     Console.Write(new string(copyrightPtr));
                 }
+                analytics.writeAnalyticsWithFunction("ShowCopyright", "splash");
 
                 ToolsManagement.SplashLibrary.LaunchSplash(ref result, applicationNamePtr, splashFilenamePtr, true, customTextPtr);
                 Console.WriteLine("LaunchSplash result: {0}", result);
+                analytics.writeAnalyticsWithFunction("LaunchSplash", "splash", result.ToString());
             }
 
             ToolsManagement.SplashLibrary.sSplashInfo info = ToolsManagement.SplashLibrary.GetSplashInfo();
@@ -38,6 +45,8 @@ namespace Example
             {
                 Thread.Sleep(100);
             }
+            analytics.analyticsFinished();
+            Console.WriteLine("Analytics: {0}", System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "analytics.log"));
             return result;
         }
     }
