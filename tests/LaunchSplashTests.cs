@@ -71,6 +71,8 @@ namespace SplashLibrary.Tests
             server.Dispose();
             WriteImage(bundleID, "R4", server.Url);
             Assert.Equal(0, Launch(otherVersion));
+            WriteImage(bundleID, "R5", "not a URL");
+            Assert.Equal(0, Launch(otherVersion));
         }
 
         [Theory]

@@ -262,9 +262,9 @@ namespace SplashLibrary
                                 }
                         }
                     }
-                    catch (WebException)
+                    catch (Exception)
                     {
-                        //Don't do anything, silent catch, just proceed
+                        //Don't do anything, silent catch, just proceed: a malformed or non-web URL and a timed-out read fail the check too
                     }
                 }
             }
