@@ -9,9 +9,9 @@ namespace SplashLibrary.Tests
 
     /// <summary>
     /// LaunchSplash in both versions of the library, as a caller calls it, against a local
-    /// release server, under a bundle ID of each test's own. SplashForm opens only the first
-    /// splash window in an AppDomain, so the splash test runs in an AppDomain of its own and no
-    /// other test opens a window.
+    /// release server, under a bundle ID of each test's own. SplashForm keeps its settings and its
+    /// window in static fields, so the splash test runs in an AppDomain of its own and no other
+    /// test opens a window.
     /// </summary>
     public class LaunchSplashTests : IDisposable
     {

@@ -222,6 +222,8 @@ namespace SplashLibrary
             // The form and its message loop belong to the splash thread.
             mSplashForm = new SplashForm();
             System.Windows.Forms.Application.Run(mSplashForm);
+            // The closed form is let go, so a later call can show the splash again.
+            mSplashForm = null;
         }
 
         private bool ShowNotice()
@@ -230,6 +232,7 @@ namespace SplashLibrary
 
             NoticeForm CopyrightNotice = new NoticeForm( mNoticeText );
             CopyrightNotice.ShowDialog();
+            CopyrightNotice.Dispose();
 
             return( statusOk );
         }

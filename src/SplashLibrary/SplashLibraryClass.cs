@@ -236,6 +236,7 @@ namespace SplashLibrary
 
                         StreamReader readStream = new StreamReader(versionCheckDataStream);
                         string jsonText = readStream.ReadToEnd();
+                        versionCheckResponse.Close();
 
                         //Now parse the jsonText
                         char[] delimiters = new char[] { '\"' };

@@ -302,6 +302,7 @@ namespace ToolsManagement
                         Stream ReceiveStream = myResponse.GetResponseStream();
                         StreamReader sr = new StreamReader(ReceiveStream);
                         string lastReleaseInfo = sr.ReadToEnd();
+                        myResponse.Close();
 
                         char[] delimiterChars = { '\"' };
                         // The reply is split on double quotes only. For {"a":"R1","b":"U"} the
