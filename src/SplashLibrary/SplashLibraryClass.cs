@@ -9,6 +9,7 @@ using Microsoft.Win32;
 using System.Windows.Forms;
 
 using SplashLibrary.Properties;
+using ToolsManagement;
 
 
 
@@ -146,21 +147,21 @@ namespace SplashLibrary
             bool imageOk = ValidateImage(applicationName, splashPath);
             if (! imageOk )
             {
-                result = 1;
+                result = (int)SplashReturnTypes.Failed_markdataValidation;
                 return( statusOk );
             }
 
             string imageBundleId = GetImageData(splashPath, ImageDataType.BundleID);
             if (String.IsNullOrEmpty(imageBundleId))
             {
-                result = 2;
+                result = (int)SplashReturnTypes.Failed_bundleIDIsMissing;
                 return (statusOk);
             }
 
             string imageReleaseID = GetImageData(splashPath, ImageDataType.ReleaseID);
             if (String.IsNullOrEmpty(imageReleaseID))
             {
-                result = 3;
+                result = (int)SplashReturnTypes.Failed_releaseIDIsMissing;
                 return (statusOk);
             }            
 
@@ -171,7 +172,7 @@ namespace SplashLibrary
             string imageUpdateCheckURL = GetImageData(splashPath, ImageDataType.UpdateCheckURL);
             if (String.IsNullOrEmpty(imageUpdateCheckURL))
             {
-                result = 4;
+                result = (int)SplashReturnTypes.Failed_updateCheckURLIsMissing;
                 return (statusOk);
             }
 
@@ -295,7 +296,7 @@ namespace SplashLibrary
             }
 
             statusOk = true;
-            result = 0;  //No error condition, success
+            result = (int)SplashReturnTypes.NoErrors;  //No error condition, success
             return (statusOk);
         }
         public static string GetImageData(string imagePath, ImageDataType dataType)
