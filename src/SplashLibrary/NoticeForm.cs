@@ -104,8 +104,8 @@ namespace SplashLibrary
             if (key != null)
             {
                 //Retrieve the marker value that records the notice was already shown
-                string name = (string)key.GetValue("SplashKey", "");
-                if (name != "")
+                string splashKey = (string)key.GetValue("SplashKey", "");
+                if (splashKey != "")
                 {
                     key.Close();
                     return(retValue);

@@ -168,10 +168,10 @@ namespace SplashLibrary
             Rectangle baseRect = new Rectangle( 31,31,502,502 );
             // Clips the window to a 502x502 square starting 31 pixels in from the left and top, so
             // only that part of the 586x588 client area shows.
-            System.Drawing.Drawing2D.GraphicsPath go = new System.Drawing.Drawing2D.GraphicsPath();
-            go.AddRectangle(baseRect);
+            System.Drawing.Drawing2D.GraphicsPath regionPath = new System.Drawing.Drawing2D.GraphicsPath();
+            regionPath.AddRectangle(baseRect);
 
-            this.Region = new Region(go);
+            this.Region = new Region(regionPath);
 
             SplashTimer.Start();
         }

@@ -179,10 +179,10 @@ namespace SplashLibrary
             DateTime dateTimeUtc = DateTime.UtcNow;
             // The default last-check time is one month back, so a missing or reset date is always
             // more than a day old and triggers a check.
-            DateTime dateTimeUtcMinusXDaysOrTime = dateTimeUtc.AddMonths(-1);
+            DateTime dateTimeUtcMinusOneMonth = dateTimeUtc.AddMonths(-1);
             // Dates are stored as strings in the current culture's format and parsed back with
             // Convert.ToDateTime.
-            string lastCheckDateLongAgo = dateTimeUtcMinusXDaysOrTime.ToString();
+            string lastCheckDateLongAgo = dateTimeUtcMinusOneMonth.ToString();
 
             //Grab the past state from the registry if there is any
             string priorReleaseID = "";
